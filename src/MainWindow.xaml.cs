@@ -64,7 +64,7 @@ namespace GnomoriaSaveGameEditor
             // Save needs a loaded game and an unsaved change. It also stays off while any job
             // runs.
             btnSave.IsEnabled = _empire != null && _dirty && !_worker.IsBusy;
-            btnDebug.IsEnabled = true;
+            btnDebug.IsEnabled = btnNewWorld.IsEnabled = _empire != null && !_worker.IsBusy;
             //Toolbox
 
             btnConvertTrees.IsEnabled = btnConvertAnimals.IsEnabled = btnExpandOre.IsEnabled = btnRevealOre.IsEnabled = btnConvertOre.IsEnabled = btnRevealMap.IsEnabled = btnHideMap.IsEnabled = btnRemoveEnemies.IsEnabled = btnSeedGrass.IsEnabled = btnPeaceful.IsEnabled = btnEasy.IsEnabled = btnNormal.IsEnabled = btnHard.IsEnabled = btnSuddenDeath.IsEnabled = btnRemoveWater.IsEnabled = btnAddWater.IsEnabled= _empire != null && !_worker.IsBusy;
@@ -131,7 +131,7 @@ namespace GnomoriaSaveGameEditor
             _dirty = false;
 
             // record
-            string str = (_empire.IsSinglePlayer() ? "Multiplayer???" : "Single player");
+            string str = (_empire.IsSinglePlayer() ? "Single player" : "Multiplayer???");
             // Each flag found adds its own suffix, so the title can show both ", demo over" and ",
             // game over".
             if (_empire.IsDemoOver())
@@ -415,7 +415,7 @@ namespace GnomoriaSaveGameEditor
             Report(string.Format("Map SurfaceLevel: {0}", _empire.Map.SurfaceLevel));
             Report(string.Format("CurrentWorld: {0}", _empire.CurrentWorld));
             Report(string.Format("NeutralFaction Name: {0}", _empire.World.AIDirector.NeutralFaction.Name));
-            Report(string.Format("NeutralFaction Name: {0}", _empire.World.AIDirector.PlayerFaction.Name));
+            Report(string.Format("PlayerFaction Name: {0}", _empire.World.AIDirector.PlayerFaction.Name));
             Report(string.Format("Difficulty String: {0}", _empire.World.DifficultySettings.DifficultyString()));
             Report(string.Format("Is Race Allowed(Alpaca). {0}", _empire.World.DifficultySettings.IsRaceAllowed(GameLibrary.RaceID.Alpaca)));
             Report(string.Format("Is Race Allowed(Bear). {0}", _empire.World.DifficultySettings.IsRaceAllowed(GameLibrary.RaceID.Bear)));
@@ -462,15 +462,14 @@ namespace GnomoriaSaveGameEditor
 
         /// <summary>
         /// Presets are tested in the order Peaceful, Easy, Normal, Hard, Sudden Death. Peaceful and
-        /// Normal both use 1, 1, 1 and differ only in the race checkboxes. Each test also requires
-        /// that the label is not already that preset.
+        /// Normal both use 1, 1, 1 and differ only in the race checkboxes.
         /// </summary>
         private void checkGameMode()
         {
             if (_empire != null)
             {
                 // peaceful
-                if (float.Parse(txtAtkRate.Text) == 1f && float.Parse(txtAtkSize.Text) == 1f && float.Parse(txtEnemyStr.Text) == 1f && (string)this.lblGameMode.Content != "Peaceful" && !(bool)this.chkIncOverTime.IsChecked && !(bool)this.chkBear.IsChecked && !(bool)this.chkBeetle.IsChecked && !(bool)this.chkBeetleCocoon.IsChecked && !(bool)this.chkBlueOgre.IsChecked && !(bool)this.chkGoblin.IsChecked && !(bool)this.chkGolem.IsChecked && !(bool)this.chkHoneyBadger.IsChecked && !(bool)this.chkMant.IsChecked && !(bool)this.chkMonitorLizard.IsChecked && !(bool)this.chkOgre.IsChecked && !(bool)this.chkSkeleton.IsChecked && !(bool)this.chkSpider.IsChecked && !(bool)this.chkZombie.IsChecked)
+                if (float.Parse(txtAtkRate.Text) == 1f && float.Parse(txtAtkSize.Text) == 1f && float.Parse(txtEnemyStr.Text) == 1f && !(bool)this.chkIncOverTime.IsChecked && !(bool)this.chkBear.IsChecked && !(bool)this.chkBeetle.IsChecked && !(bool)this.chkBeetleCocoon.IsChecked && !(bool)this.chkBlueOgre.IsChecked && !(bool)this.chkGoblin.IsChecked && !(bool)this.chkGolem.IsChecked && !(bool)this.chkHoneyBadger.IsChecked && !(bool)this.chkMant.IsChecked && !(bool)this.chkMonitorLizard.IsChecked && !(bool)this.chkOgre.IsChecked && !(bool)this.chkSkeleton.IsChecked && !(bool)this.chkSpider.IsChecked && !(bool)this.chkZombie.IsChecked)
                 {
                     this.lblGameMode.Content = "Peaceful";
                     Report("Game Mode is now Peaceful");
@@ -478,7 +477,7 @@ namespace GnomoriaSaveGameEditor
                 }
 
                 // easy
-                if (float.Parse(txtAtkRate.Text) == 1f && float.Parse(txtAtkSize.Text) == 0.75 && float.Parse(txtEnemyStr.Text) == 0.75  && (string)this.lblGameMode.Content != "Easy" && !(bool)this.chkIncOverTime.IsChecked && (bool)this.chkBear.IsChecked && (bool)this.chkBeetle.IsChecked && (bool)this.chkBeetleCocoon.IsChecked && (bool)this.chkBlueOgre.IsChecked && (bool)this.chkGoblin.IsChecked && (bool)this.chkGolem.IsChecked && (bool)this.chkHoneyBadger.IsChecked && (bool)this.chkMant.IsChecked && (bool)this.chkMonitorLizard.IsChecked && (bool)this.chkOgre.IsChecked && (bool)this.chkSkeleton.IsChecked && (bool)this.chkSpider.IsChecked && (bool)this.chkZombie.IsChecked)
+                if (float.Parse(txtAtkRate.Text) == 1f && float.Parse(txtAtkSize.Text) == 0.75 && float.Parse(txtEnemyStr.Text) == 0.75  && !(bool)this.chkIncOverTime.IsChecked && (bool)this.chkBear.IsChecked && (bool)this.chkBeetle.IsChecked && (bool)this.chkBeetleCocoon.IsChecked && (bool)this.chkBlueOgre.IsChecked && (bool)this.chkGoblin.IsChecked && (bool)this.chkGolem.IsChecked && (bool)this.chkHoneyBadger.IsChecked && (bool)this.chkMant.IsChecked && (bool)this.chkMonitorLizard.IsChecked && (bool)this.chkOgre.IsChecked && (bool)this.chkSkeleton.IsChecked && (bool)this.chkSpider.IsChecked && (bool)this.chkZombie.IsChecked)
                 { 
                     this.lblGameMode.Content = "Easy";
                     Report("Game Mode is now Easy");
@@ -486,7 +485,7 @@ namespace GnomoriaSaveGameEditor
                 }
 
                 // normal
-                if (float.Parse(txtAtkRate.Text) == 1f && float.Parse(txtAtkSize.Text) == 1f && float.Parse(txtEnemyStr.Text) == 1f && (string)this.lblGameMode.Content != "Normal" && !(bool)this.chkIncOverTime.IsChecked && (bool)this.chkBear.IsChecked && (bool)this.chkBeetle.IsChecked && (bool)this.chkBeetleCocoon.IsChecked && (bool)this.chkBlueOgre.IsChecked && (bool)this.chkGoblin.IsChecked && (bool)this.chkGolem.IsChecked && (bool)this.chkHoneyBadger.IsChecked && (bool)this.chkMant.IsChecked && (bool)this.chkMonitorLizard.IsChecked && (bool)this.chkOgre.IsChecked && (bool)this.chkSkeleton.IsChecked && (bool)this.chkSpider.IsChecked && (bool)this.chkZombie.IsChecked)
+                if (float.Parse(txtAtkRate.Text) == 1f && float.Parse(txtAtkSize.Text) == 1f && float.Parse(txtEnemyStr.Text) == 1f && !(bool)this.chkIncOverTime.IsChecked && (bool)this.chkBear.IsChecked && (bool)this.chkBeetle.IsChecked && (bool)this.chkBeetleCocoon.IsChecked && (bool)this.chkBlueOgre.IsChecked && (bool)this.chkGoblin.IsChecked && (bool)this.chkGolem.IsChecked && (bool)this.chkHoneyBadger.IsChecked && (bool)this.chkMant.IsChecked && (bool)this.chkMonitorLizard.IsChecked && (bool)this.chkOgre.IsChecked && (bool)this.chkSkeleton.IsChecked && (bool)this.chkSpider.IsChecked && (bool)this.chkZombie.IsChecked)
                 {
                     this.lblGameMode.Content = "Normal";
                     Report("Game Mode is now Normal");
@@ -494,7 +493,7 @@ namespace GnomoriaSaveGameEditor
                 }
 
                 // hard
-                if (float.Parse(txtAtkRate.Text) == 1.5 && float.Parse(txtAtkSize.Text) == 1.25 && float.Parse(txtEnemyStr.Text) == 1.25 && (string)this.lblGameMode.Content != "Hard" && !(bool)this.chkIncOverTime.IsChecked && (bool)this.chkBear.IsChecked && (bool)this.chkBeetle.IsChecked && (bool)this.chkBeetleCocoon.IsChecked && (bool)this.chkBlueOgre.IsChecked && (bool)this.chkGoblin.IsChecked && (bool)this.chkGolem.IsChecked && (bool)this.chkHoneyBadger.IsChecked && (bool)this.chkMant.IsChecked && (bool)this.chkMonitorLizard.IsChecked && (bool)this.chkOgre.IsChecked && (bool)this.chkSkeleton.IsChecked && (bool)this.chkSpider.IsChecked && (bool)this.chkZombie.IsChecked)
+                if (float.Parse(txtAtkRate.Text) == 1.5 && float.Parse(txtAtkSize.Text) == 1.25 && float.Parse(txtEnemyStr.Text) == 1.25 && !(bool)this.chkIncOverTime.IsChecked && (bool)this.chkBear.IsChecked && (bool)this.chkBeetle.IsChecked && (bool)this.chkBeetleCocoon.IsChecked && (bool)this.chkBlueOgre.IsChecked && (bool)this.chkGoblin.IsChecked && (bool)this.chkGolem.IsChecked && (bool)this.chkHoneyBadger.IsChecked && (bool)this.chkMant.IsChecked && (bool)this.chkMonitorLizard.IsChecked && (bool)this.chkOgre.IsChecked && (bool)this.chkSkeleton.IsChecked && (bool)this.chkSpider.IsChecked && (bool)this.chkZombie.IsChecked)
                 {
                     this.lblGameMode.Content = "Hard";
                     Report("Game Mode is now Hard");
@@ -502,7 +501,7 @@ namespace GnomoriaSaveGameEditor
                 }
 
                 // sudden death
-                if (float.Parse(txtAtkRate.Text) == 2 && float.Parse(txtAtkSize.Text) == 1f && float.Parse(txtEnemyStr.Text) == 1f && (string)this.lblGameMode.Content != "Sudden Death" && (bool)this.chkIncOverTime.IsChecked && (bool)this.chkBear.IsChecked && (bool)this.chkBeetle.IsChecked && (bool)this.chkBeetleCocoon.IsChecked && (bool)this.chkBlueOgre.IsChecked && (bool)this.chkGoblin.IsChecked && (bool)this.chkGolem.IsChecked && (bool)this.chkHoneyBadger.IsChecked && (bool)this.chkMant.IsChecked && (bool)this.chkMonitorLizard.IsChecked && (bool)this.chkOgre.IsChecked && (bool)this.chkSkeleton.IsChecked && (bool)this.chkSpider.IsChecked && (bool)this.chkZombie.IsChecked)
+                if (float.Parse(txtAtkRate.Text) == 2 && float.Parse(txtAtkSize.Text) == 1f && float.Parse(txtEnemyStr.Text) == 1f && (bool)this.chkIncOverTime.IsChecked && (bool)this.chkBear.IsChecked && (bool)this.chkBeetle.IsChecked && (bool)this.chkBeetleCocoon.IsChecked && (bool)this.chkBlueOgre.IsChecked && (bool)this.chkGoblin.IsChecked && (bool)this.chkGolem.IsChecked && (bool)this.chkHoneyBadger.IsChecked && (bool)this.chkMant.IsChecked && (bool)this.chkMonitorLizard.IsChecked && (bool)this.chkOgre.IsChecked && (bool)this.chkSkeleton.IsChecked && (bool)this.chkSpider.IsChecked && (bool)this.chkZombie.IsChecked)
                 {
                     this.lblGameMode.Content = "Sudden Death";
                     Report("Game Mode is now Sudden Death");
@@ -655,7 +654,7 @@ namespace GnomoriaSaveGameEditor
 		        {
 			        for (int x = 0; x < map.MapWidth; x++)
 			        {
-                        foreach(Game.Character character in map.Levels[z][y][x].Characters)
+                        foreach(Game.Character character in new List<Game.Character>(map.Levels[z][y][x].Characters))
                         {
                             // Alpaca, Emu, Gnome, GnomeMerchant and Yak are always kept. Every
                             // other race counts as an enemy and is deleted.
@@ -702,6 +701,7 @@ namespace GnomoriaSaveGameEditor
             // and refreshes the enabled state.
             setEnemies(false);
             chkZombie.IsChecked = false;
+            EnableState();
         }
 
         private void btnEasy_Click(object sender, RoutedEventArgs e)
@@ -715,6 +715,7 @@ namespace GnomoriaSaveGameEditor
             chkIncOverTime.IsChecked = false;
             setEnemies(true);
             chkZombie.IsChecked = true;
+            EnableState();
         }
 
         private void btnNormal_Click(object sender, RoutedEventArgs e)
@@ -726,6 +727,7 @@ namespace GnomoriaSaveGameEditor
             chkIncOverTime.IsChecked = false;
             setEnemies(true);
             chkZombie.IsChecked = true;
+            EnableState();
         }
 
         private void btnHard_Click(object sender, RoutedEventArgs e)
@@ -737,6 +739,7 @@ namespace GnomoriaSaveGameEditor
             chkIncOverTime.IsChecked = false;
             setEnemies(true);
             chkZombie.IsChecked = true;
+            EnableState();
         }
 
         private void btnSuddenDeath_Click(object sender, RoutedEventArgs e)
@@ -748,6 +751,7 @@ namespace GnomoriaSaveGameEditor
             chkIncOverTime.IsChecked = true;
             setEnemies(true);
             chkZombie.IsChecked = true;
+            EnableState();
         }
 
         private void setEnemies(bool on_off)
@@ -787,6 +791,7 @@ namespace GnomoriaSaveGameEditor
                 // _dirty only ever turns on here. Changing the value back to the stored one does
                 // not clear it.
                 _dirty = _dirty || float.Parse(txtAtkRate.Text) != _empire.World.DifficultySettings.AttackRate;
+                EnableState();
 
             }
         }
@@ -806,6 +811,7 @@ namespace GnomoriaSaveGameEditor
                 }
                 
                 _dirty = _dirty || float.Parse(txtAtkSize.Text) != _empire.World.DifficultySettings.AttackSize;
+                EnableState();
             }
             
         }
@@ -825,6 +831,7 @@ namespace GnomoriaSaveGameEditor
                 }
  
                 _dirty = _dirty || float.Parse(txtEnemyStr.Text) != _empire.World.DifficultySettings.EnemyStrength;
+                EnableState();
             }
         }
 
@@ -1015,8 +1022,8 @@ namespace GnomoriaSaveGameEditor
                 cellsHidden = 0;
                 cellsToHide = 0;
                 cellsChecked = 0;
-                _worker.DoWork += new DoWorkEventHandler(_worker_SmartHideMap2);
-                _worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(_worker_SmartHideMap2Completed);
+                _worker.DoWork += new DoWorkEventHandler(_worker_SmartHideMap);
+                _worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(_worker_SmartHideMapCompleted);
                 _worker.RunWorkerAsync();
             }
             else
@@ -1534,6 +1541,47 @@ namespace GnomoriaSaveGameEditor
             string textTo = arguments[1];
             string from = arguments[2];
             string to = arguments[3];
+
+            // These are the same material IDs that the Debug button lists.
+            int Fromcmb = 0;
+            int TOcmb = 0;
+            if (textFrom == "Coal")
+                Fromcmb = 18;
+            if (textFrom == "Copper")
+                Fromcmb = 19;
+            if (textFrom == "Tin")
+                Fromcmb = 21;
+            if (textFrom == "Malachite")
+                Fromcmb = 20;
+            if (textFrom == "Iron")
+                Fromcmb = 23;
+            if (textFrom == "Lead")
+                Fromcmb = 25;
+            if (textFrom == "Silver")
+                Fromcmb = 26;
+            if (textFrom == "Gold")
+                Fromcmb = 27;
+            if (textFrom == "Platinum")
+                Fromcmb = 29;
+
+            if (textTo == "Coal")
+                TOcmb = 18;
+            if (textTo == "Copper")
+                TOcmb = 19;
+            if (textTo == "Tin")
+                TOcmb = 21;
+            if (textTo == "Malachite")
+                TOcmb = 20;
+            if (textTo == "Iron")
+                TOcmb = 23;
+            if (textTo == "Lead")
+                TOcmb = 25;
+            if (textTo == "Silver")
+                TOcmb = 26;
+            if (textTo == "Gold")
+                TOcmb = 27;
+            if (textTo == "Platinum")
+                TOcmb = 29;
             
             Game.Map map = _empire.Map;
 
@@ -1551,12 +1599,15 @@ namespace GnomoriaSaveGameEditor
                 {
                     for (int x = 0; x < map.MapWidth; x++)
                     {
-                        if (map.Levels[z][y][x].HasEmbeddedWall() && map.Levels[z][y][x].EmbeddedWall is Game.Mineral)
+                        // Level L is z 25 - L, as the click handler reports; "from" is the higher level.
+                        if (map.Levels[z][y][x].HasEmbeddedWall() && map.Levels[z][y][x].EmbeddedWall is Game.Mineral
+                            && ((Game.Mineral)map.Levels[z][y][x].EmbeddedWall).MaterialID == Fromcmb
+                            && z >= 25 - lvlfrom && z <= 25 - lvlto)
                         {
                                 // The position is read before the old embedded wall is deleted,
                                 // because it is needed for the replacement mineral.
                                 var pos = map.Levels[z][y][x].EmbeddedWall.Position;
-                                Game.Mineral newmineral = new Game.Mineral(pos, 27);
+                                Game.Mineral newmineral = new Game.Mineral(pos, TOcmb);
 
                                 _empire.EntityManager.DeleteEntityImmediate(map.Levels[z][y][x].EmbeddedWall);
 
@@ -1737,7 +1788,7 @@ namespace GnomoriaSaveGameEditor
             cnt = _entities.Count;
             todo = 0;
             progress = 0;
-            foreach (Game.GameEntity entity in _entities.Values)
+            foreach (Game.GameEntity entity in new List<Game.GameEntity>(_entities.Values))
             {
                 Game.Character characterEntity = entity as Game.Character;
                 if (null != characterEntity)
@@ -1907,7 +1958,7 @@ namespace GnomoriaSaveGameEditor
         private void btnNewWorld_Click(object sender, RoutedEventArgs e)
         {
 
-            btnRevealMap.IsEnabled = false;
+            btnNewWorld.IsEnabled = false;
             _worker.DoWork += new DoWorkEventHandler(_worker_NewWorld);
             _worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(_worker_NewWorldCompleted);
             _worker.RunWorkerAsync();
