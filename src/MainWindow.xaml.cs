@@ -30,6 +30,11 @@ namespace GnomoriaSaveGameEditor
         private int cellsHidden;
         private int cellsChecked;
         private int removed;
+        /// <summary>
+        /// What the load or save subworker threw. The outer worker throws it again, so that its
+        /// Completed handler finds it in e.Error.
+        /// </summary>
+        private Exception subworkerError;
 
         public MainWindow()
         {
@@ -126,6 +131,15 @@ namespace GnomoriaSaveGameEditor
 
         private void _worker_LoadGameCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // A load that failed sets nothing from the game and reports no success.
+            if (e.Error != null)
+            {
+                _worker.DoWork -= new DoWorkEventHandler(_worker_LoadGame);
+                _worker.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(_worker_LoadGameCompleted);
+                MessageBox.Show(this, e.Error.Message, "Savegame not loaded");
+                EnableState();
+                return;
+            }
 
             _empire = Game.GnomanEmpire.Instance;
             _dirty = false;
@@ -243,6 +257,7 @@ namespace GnomoriaSaveGameEditor
         {
             // use this worker by spawning a subworker for the real deal
             BackgroundWorker tempWorkerLoadGame = new BackgroundWorker();
+            subworkerError = null;
             tempWorkerLoadGame.DoWork += new DoWorkEventHandler(tempWorkerLoadGame_DoWork);
             // The file name is passed as the argument. LoadGame runs on the inner worker while
             // this worker only drives the progress bar.
@@ -264,11 +279,20 @@ namespace GnomoriaSaveGameEditor
 
             // Reporting 0 resets the bar to empty once the inner worker has finished.
             _worker.ReportProgress(0);
+            if (subworkerError != null)
+                throw subworkerError;
         }
 
         private void tempWorkerLoadGame_DoWork(object sender, DoWorkEventArgs e)
         {
-            Game.GnomanEmpire.Instance.LoadGame((string)e.Argument , false);
+            try
+            {
+                Game.GnomanEmpire.Instance.LoadGame((string)e.Argument , false);
+            }
+            catch (Exception ex)
+            {
+                subworkerError = ex;
+            }
             
         }
 
@@ -342,6 +366,15 @@ namespace GnomoriaSaveGameEditor
                         
         private void _worker_SaveGameCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            // A save that failed keeps the changes unsaved and reports no success.
+            if (e.Error != null)
+            {
+                _worker.DoWork -= new DoWorkEventHandler(_worker_SaveGame);
+                _worker.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(_worker_SaveGameCompleted);
+                MessageBox.Show(this, e.Error.Message, "Savegame not saved");
+                EnableState();
+                return;
+            }
             _worker.DoWork -= new DoWorkEventHandler(_worker_SaveGame);
             _worker.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(_worker_SaveGameCompleted);
             _dirty = false;
@@ -361,6 +394,7 @@ namespace GnomoriaSaveGameEditor
 
             // use this worker by spawning a subworker for the real deal
             BackgroundWorker tempWorkerSaveGame = new BackgroundWorker();
+            subworkerError = null;
             tempWorkerSaveGame.DoWork += new DoWorkEventHandler(tempWorkerSaveGame_DoWork);
             tempWorkerSaveGame.RunWorkerAsync(e.Argument);
 
@@ -377,11 +411,20 @@ namespace GnomoriaSaveGameEditor
             }
 
             _worker.ReportProgress(0);
+            if (subworkerError != null)
+                throw subworkerError;
         }
 
         private void tempWorkerSaveGame_DoWork(object sender, DoWorkEventArgs e)
         {
-            _empire.SaveGame(false);
+            try
+            {
+                _empire.SaveGame(false);
+            }
+            catch (Exception ex)
+            {
+                subworkerError = ex;
+            }
         }
 
         private void btnDebug_Click(object sender, RoutedEventArgs e)
@@ -777,7 +820,13 @@ namespace GnomoriaSaveGameEditor
             if (_empire != null)
        	    {
                 // The value is limited to the range 0.5 to 2. Example: 3 becomes "2" and 0.2
-                // becomes "0.5".
+                // becomes "0.5". Text that is not a number goes back to the stored value.
+                float value;
+                if (!float.TryParse(txtAtkRate.Text, out value))
+                {
+                    txtAtkRate.Text = _empire.World.DifficultySettings.AttackRate.ToString();
+                }
+
                 if (float.Parse(txtAtkRate.Text) > 2)
                 {
                     txtAtkRate.Text = "2";         
@@ -800,6 +849,12 @@ namespace GnomoriaSaveGameEditor
         {
             if (_empire != null)
             {
+                float value;
+                if (!float.TryParse(txtAtkSize.Text, out value))
+                {
+                    txtAtkSize.Text = _empire.World.DifficultySettings.AttackSize.ToString();
+                }
+
                 if (float.Parse(txtAtkSize.Text) > 2)
                 {
                     txtAtkSize.Text = "2";
@@ -820,6 +875,12 @@ namespace GnomoriaSaveGameEditor
         {
             if (_empire != null)
             {
+                float value;
+                if (!float.TryParse(txtEnemyStr.Text, out value))
+                {
+                    txtEnemyStr.Text = _empire.World.DifficultySettings.EnemyStrength.ToString();
+                }
+
                 if (float.Parse(txtEnemyStr.Text) > 2)
                 {
                     txtEnemyStr.Text = "2";
@@ -1458,8 +1519,14 @@ namespace GnomoriaSaveGameEditor
 
         private void txtFromLvl_LostFocus(object sender, RoutedEventArgs e)
         {
-            // Level entries are limited to the range -99 to 0. int.Parse throws FormatException on
-            // empty or non-numeric text.
+            // Level entries are limited to the range -99 to 0. Text that is not a whole number goes
+            // back to the box's start value.
+            int level;
+            if (!int.TryParse(txtFromLvl.Text, out level))
+            {
+                txtFromLvl.Text = "0";
+            }
+
             if (int.Parse(txtFromLvl.Text) > 0)
             {
                 txtFromLvl.Text = "0";
@@ -1473,6 +1540,12 @@ namespace GnomoriaSaveGameEditor
 
         private void txtToLvl_LostFocus(object sender, RoutedEventArgs e)
         {
+            int level;
+            if (!int.TryParse(txtToLvl.Text, out level))
+            {
+                txtToLvl.Text = "-99";
+            }
+
             if (int.Parse(txtToLvl.Text) > 0)
             {
                 txtToLvl.Text = "0";
