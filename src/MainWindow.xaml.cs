@@ -108,17 +108,17 @@ namespace GnomoriaSaveGameEditor
             btnOpen.IsEnabled = false;
 
             // ask
-            var OFD = new Microsoft.Win32.OpenFileDialog();
-            OFD.DefaultExt = ".sav";
-            OFD.Filter = "Gnomoria Save Games (.sav)|*.sav";
-            OFD.InitialDirectory = Game.GnomanEmpire.SaveFolderPath("Worlds\\");
+            var openFileDialog = new Microsoft.Win32.OpenFileDialog();
+            openFileDialog.DefaultExt = ".sav";
+            openFileDialog.Filter = "Gnomoria Save Games (.sav)|*.sav";
+            openFileDialog.InitialDirectory = Game.GnomanEmpire.SaveFolderPath("Worlds\\");
 
-            Nullable<bool> result = OFD.ShowDialog(this);
+            Nullable<bool> result = openFileDialog.ShowDialog(this);
             if (result == true)
             {
                 // Only the file name without its directory is shown and passed on to LoadGame. The
                 // dialog starts in the Worlds save folder.
-                string filename = System.IO.Path.GetFileName(OFD.FileName);
+                string filename = System.IO.Path.GetFileName(openFileDialog.FileName);
                 lblSaveGameFilename.Content = "Filename: " + filename;
 
                 // load
@@ -1165,7 +1165,7 @@ namespace GnomoriaSaveGameEditor
 
             // This array holds the per-cell verdict. It starts as true for each visible cell, and
             // any neighbour without a wall clears it.
-            bool[, ,] HasVisibleWallNeighbor = new bool[map.MapDepth, map.MapHeight, map.MapWidth];
+            bool[, ,] walledIn = new bool[map.MapDepth, map.MapHeight, map.MapWidth];
 
             for (int z = 0; z < map.MapDepth; z++)
             {
@@ -1178,7 +1178,7 @@ namespace GnomoriaSaveGameEditor
                         {
                             cellsChecked++;
 
-                            HasVisibleWallNeighbor[z, y, x] = true;
+                            walledIn[z, y, x] = true;
 
                             //check 8 neighbors!
                             // North West
@@ -1187,7 +1187,7 @@ namespace GnomoriaSaveGameEditor
                                 // weed non solid cells out
                                 if (!map.Levels[z][y - 1][x - 1].HasWall())
                                 {
-                                    HasVisibleWallNeighbor[z, y, x] = false;
+                                    walledIn[z, y, x] = false;
                                 }
                             }
                             // North
@@ -1196,7 +1196,7 @@ namespace GnomoriaSaveGameEditor
                                 // weed non solid cells out
                                 if (!map.Levels[z][y - 1][x].HasWall())
                                 {
-                                    HasVisibleWallNeighbor[z, y, x] = false;
+                                    walledIn[z, y, x] = false;
                                 }
                             }
                             // North East
@@ -1205,7 +1205,7 @@ namespace GnomoriaSaveGameEditor
                                 // weed non solid cells out
                                 if (!map.Levels[z][y - 1][x + 1].HasWall())
                                 {
-                                    HasVisibleWallNeighbor[z, y, x] = false;
+                                    walledIn[z, y, x] = false;
                                 }
                             }
                             // West
@@ -1214,7 +1214,7 @@ namespace GnomoriaSaveGameEditor
                                 // weed non solid cells out
                                 if (!map.Levels[z][y ][x - 1].HasWall())
                                 {
-                                    HasVisibleWallNeighbor[z, y, x] = false;
+                                    walledIn[z, y, x] = false;
                                 }
                             }
                             // East
@@ -1223,7 +1223,7 @@ namespace GnomoriaSaveGameEditor
                                 // weed non solid cells out
                                 if (!map.Levels[z][y][x + 1].HasWall())
                                 {
-                                    HasVisibleWallNeighbor[z, y, x] = false;
+                                    walledIn[z, y, x] = false;
                                 }
                             }
                             // South West
@@ -1232,7 +1232,7 @@ namespace GnomoriaSaveGameEditor
                                 // weed non solid cells out
                                 if (!map.Levels[z][y + 1][x - 1].HasWall())
                                 {
-                                    HasVisibleWallNeighbor[z, y, x] = false;
+                                    walledIn[z, y, x] = false;
                                 }
                             }
                             // South
@@ -1241,7 +1241,7 @@ namespace GnomoriaSaveGameEditor
                                 // weed non solid cells out
                                 if (!map.Levels[z][y + 1][x].HasWall())
                                 {
-                                    HasVisibleWallNeighbor[z, y, x] = false;
+                                    walledIn[z, y, x] = false;
                                 }
                             }
                             // South East
@@ -1250,11 +1250,11 @@ namespace GnomoriaSaveGameEditor
                                 // weed non solid cells out
                                 if (!map.Levels[z][y + 1][x + 1].HasWall())
                                 {
-                                    HasVisibleWallNeighbor[z, y, x] = false;
+                                    walledIn[z, y, x] = false;
                                 }
                             }
 
-                            if (HasVisibleWallNeighbor[z, y, x])
+                            if (walledIn[z, y, x])
                             {
                                 // cellsToHide counts cells chosen for hiding. cellsHidden counts
                                 // only those whose IsVisible reads false after the assignment.
@@ -1580,12 +1580,12 @@ namespace GnomoriaSaveGameEditor
 
             // WPF controls may be read only on the UI thread. The combo and level values are
             // therefore read here and handed to the worker as one string.
-            string cbtFrom = ((ComboBoxItem)cmbFromOre.SelectedItem).Content.ToString();
-            string cbtTo = ((ComboBoxItem)cmbToOre.SelectedItem).Content.ToString();
+            string textFrom = ((ComboBoxItem)cmbFromOre.SelectedItem).Content.ToString();
+            string textTo = ((ComboBoxItem)cmbToOre.SelectedItem).Content.ToString();
 
             // The argument has the form "From;To;levelFrom;levelTo" and is split on ';' in the
             // worker. The combo entries contain no semicolons.
-            _worker.RunWorkerAsync(cbtFrom+";"+cbtTo+";"+txtFromLvl.Text+";"+txtToLvl.Text);
+            _worker.RunWorkerAsync(textFrom+";"+textTo+";"+txtFromLvl.Text+";"+txtToLvl.Text);
             EnableState();
         }
 
@@ -1596,13 +1596,13 @@ namespace GnomoriaSaveGameEditor
             _dirty = true;
             // The Completed handler runs on the UI thread, so it can read the combo boxes again
             // for the report.
-            string cbtFrom = ((ComboBoxItem)cmbFromOre.SelectedItem).Content.ToString();
-            string cbtTo = ((ComboBoxItem)cmbToOre.SelectedItem).Content.ToString();
+            string textFrom = ((ComboBoxItem)cmbFromOre.SelectedItem).Content.ToString();
+            string textTo = ((ComboBoxItem)cmbToOre.SelectedItem).Content.ToString();
 
             int from = int.Parse(txtFromLvl.Text);
             int to = int.Parse(txtToLvl.Text);
 
-            Report(String.Format("Ore converted from {0} to {1} from level {2} to {3}.", cbtFrom, cbtTo, from, to));
+            Report(String.Format("Ore converted from {0} to {1} from level {2} to {3}.", textFrom, textTo, from, to));
             EnableState();
         }
         private void _worker_ConvertOre(object sender, DoWorkEventArgs e)
@@ -1616,45 +1616,45 @@ namespace GnomoriaSaveGameEditor
             string to = arguments[3];
 
             // These are the same material IDs that the Debug button lists.
-            int Fromcmb = 0;
-            int TOcmb = 0;
+            int fromMaterialID = 0;
+            int toMaterialID = 0;
             if (textFrom == "Coal")
-                Fromcmb = 18;
+                fromMaterialID = 18;
             if (textFrom == "Copper")
-                Fromcmb = 19;
+                fromMaterialID = 19;
             if (textFrom == "Tin")
-                Fromcmb = 21;
+                fromMaterialID = 21;
             if (textFrom == "Malachite")
-                Fromcmb = 20;
+                fromMaterialID = 20;
             if (textFrom == "Iron")
-                Fromcmb = 23;
+                fromMaterialID = 23;
             if (textFrom == "Lead")
-                Fromcmb = 25;
+                fromMaterialID = 25;
             if (textFrom == "Silver")
-                Fromcmb = 26;
+                fromMaterialID = 26;
             if (textFrom == "Gold")
-                Fromcmb = 27;
+                fromMaterialID = 27;
             if (textFrom == "Platinum")
-                Fromcmb = 29;
+                fromMaterialID = 29;
 
             if (textTo == "Coal")
-                TOcmb = 18;
+                toMaterialID = 18;
             if (textTo == "Copper")
-                TOcmb = 19;
+                toMaterialID = 19;
             if (textTo == "Tin")
-                TOcmb = 21;
+                toMaterialID = 21;
             if (textTo == "Malachite")
-                TOcmb = 20;
+                toMaterialID = 20;
             if (textTo == "Iron")
-                TOcmb = 23;
+                toMaterialID = 23;
             if (textTo == "Lead")
-                TOcmb = 25;
+                toMaterialID = 25;
             if (textTo == "Silver")
-                TOcmb = 26;
+                toMaterialID = 26;
             if (textTo == "Gold")
-                TOcmb = 27;
+                toMaterialID = 27;
             if (textTo == "Platinum")
-                TOcmb = 29;
+                toMaterialID = 29;
             
             Game.Map map = _empire.Map;
 
@@ -1674,13 +1674,13 @@ namespace GnomoriaSaveGameEditor
                     {
                         // Level L is z 25 - L, as the click handler reports; "from" is the higher level.
                         if (map.Levels[z][y][x].HasEmbeddedWall() && map.Levels[z][y][x].EmbeddedWall is Game.Mineral
-                            && ((Game.Mineral)map.Levels[z][y][x].EmbeddedWall).MaterialID == Fromcmb
+                            && ((Game.Mineral)map.Levels[z][y][x].EmbeddedWall).MaterialID == fromMaterialID
                             && z >= 25 - lvlfrom && z <= 25 - lvlto)
                         {
                                 // The position is read before the old embedded wall is deleted,
                                 // because it is needed for the replacement mineral.
                                 var pos = map.Levels[z][y][x].EmbeddedWall.Position;
-                                Game.Mineral newmineral = new Game.Mineral(pos, TOcmb);
+                                Game.Mineral newmineral = new Game.Mineral(pos, toMaterialID);
 
                                 _empire.EntityManager.DeleteEntityImmediate(map.Levels[z][y][x].EmbeddedWall);
 
@@ -1708,9 +1708,9 @@ namespace GnomoriaSaveGameEditor
             _worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(_worker_ConvertTreesCompleted);
             // The combo texts are read on the UI thread and passed as "From;To", because the
             // worker thread may not touch the controls.
-            string cbtFrom = ((ComboBoxItem)cmbFromTrees.SelectedItem).Content.ToString();
-            string cbtTo = ((ComboBoxItem)cmbToTrees.SelectedItem).Content.ToString();
-            _worker.RunWorkerAsync(cbtFrom+";"+cbtTo);
+            string textFrom = ((ComboBoxItem)cmbFromTrees.SelectedItem).Content.ToString();
+            string textTo = ((ComboBoxItem)cmbToTrees.SelectedItem).Content.ToString();
+            _worker.RunWorkerAsync(textFrom+";"+textTo);
             EnableState();
         }
 
@@ -1719,15 +1719,15 @@ namespace GnomoriaSaveGameEditor
             _worker.DoWork -= new DoWorkEventHandler(_worker_ConvertTrees);
             _worker.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(_worker_ConvertTreesCompleted);
             _dirty = true;
-            string cbtFrom = ((ComboBoxItem)cmbFromTrees.SelectedItem).Content.ToString();
-            string cbtTo = ((ComboBoxItem)cmbToTrees.SelectedItem).Content.ToString();
-            Report(String.Format("Trees converted from {0} to {1}.", cbtFrom, cbtTo)); 
+            string textFrom = ((ComboBoxItem)cmbFromTrees.SelectedItem).Content.ToString();
+            string textTo = ((ComboBoxItem)cmbToTrees.SelectedItem).Content.ToString();
+            Report(String.Format("Trees converted from {0} to {1}.", textFrom, textTo)); 
             EnableState();
         }
         private void _worker_ConvertTrees(object sender, DoWorkEventArgs e)
         {
-            int Fromcmb=0;
-            int TOcmb=0;
+            int fromMaterialID=0;
+            int toMaterialID=0;
 
             string eArg = (string)e.Argument;
 
@@ -1739,18 +1739,18 @@ namespace GnomoriaSaveGameEditor
             // Pine 15. Both combo boxes hold only these three names, so the lookup always matches
             // one of them.
             if(textFrom == "Apple")
-                Fromcmb = 33;
+                fromMaterialID = 33;
             if(textFrom == "Birch")
-                Fromcmb = 17;
+                fromMaterialID = 17;
             if(textFrom == "Pine")
-                Fromcmb = 15;
+                fromMaterialID = 15;
 
             if(textTo == "Apple")
-                TOcmb = 33;
+                toMaterialID = 33;
             if(textTo == "Birch")
-                TOcmb = 17;
+                toMaterialID = 17;
             if(textTo == "Pine")
-                TOcmb = 15;
+                toMaterialID = 15;
             
             int cnt=0;
             int todo=0;
@@ -1774,13 +1774,13 @@ namespace GnomoriaSaveGameEditor
                 Game.Tree treeEntity = entity as Game.Tree;
                 if (null != treeEntity)
                 {
-                    if (treeEntity.Material == Fromcmb)
+                    if (treeEntity.Material == fromMaterialID)
                     {
-                        _MaterialIDInfo.SetValue(treeEntity, TOcmb);
+                        _MaterialIDInfo.SetValue(treeEntity, toMaterialID);
                         // The apple flag is set together with the material so that both always
                         // agree: true only when the target is 33 (Apple), false for Birch and
                         // Pine.
-                        if (TOcmb == 33)
+                        if (toMaterialID == 33)
                             _isAppleTreeInfo.SetValue(treeEntity, true);
                         else
                             _isAppleTreeInfo.SetValue(treeEntity, false);
@@ -1808,9 +1808,9 @@ namespace GnomoriaSaveGameEditor
             _worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(_worker_ConvertAnimalsCompleted);
             // The combo texts are read on the UI thread and passed as "From;To", because the
             // worker thread may not touch the controls.
-            string cbtFrom = ((ComboBoxItem)cmbFromAnimals.SelectedItem).Content.ToString();
-            string cbtTo = ((ComboBoxItem)cmbToAnimals.SelectedItem).Content.ToString();
-            _worker.RunWorkerAsync(cbtFrom+";"+cbtTo);
+            string textFrom = ((ComboBoxItem)cmbFromAnimals.SelectedItem).Content.ToString();
+            string textTo = ((ComboBoxItem)cmbToAnimals.SelectedItem).Content.ToString();
+            _worker.RunWorkerAsync(textFrom+";"+textTo);
             EnableState();
         }
 
@@ -1819,9 +1819,9 @@ namespace GnomoriaSaveGameEditor
             _worker.DoWork -= new DoWorkEventHandler(_worker_ConvertAnimals);
             _worker.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(_worker_ConvertAnimalsCompleted);
             _dirty = true;
-            string cbtFrom = ((ComboBoxItem)cmbFromAnimals.SelectedItem).Content.ToString();
-            string cbtTo = ((ComboBoxItem)cmbToAnimals.SelectedItem).Content.ToString();
-            Report(String.Format("Animals converted from {0} to {1}.", cbtFrom, cbtTo));
+            string textFrom = ((ComboBoxItem)cmbFromAnimals.SelectedItem).Content.ToString();
+            string textTo = ((ComboBoxItem)cmbToAnimals.SelectedItem).Content.ToString();
+            Report(String.Format("Animals converted from {0} to {1}.", textFrom, textTo));
             EnableState();
         }
         private void _worker_ConvertAnimals(object sender, DoWorkEventArgs e)
@@ -1870,7 +1870,7 @@ namespace GnomoriaSaveGameEditor
                     {
                         // The replacement keeps the old animal's position and faction. Only the
                         // race comes from the "To" choice.
-                        Game.Character charEntity = new Game.Character(characterEntity.Position, (GameLibrary.RaceID)ToRaceCMB, characterEntity.FactionID);
+                        Game.Character replacement = new Game.Character(characterEntity.Position, (GameLibrary.RaceID)ToRaceCMB, characterEntity.FactionID);
                         // The animal is released from its pasture before it is deleted, while the
                         // pasture can still find it.
                         if (null != characterEntity.Pasture)
@@ -1879,7 +1879,7 @@ namespace GnomoriaSaveGameEditor
                         }
                         
                         _empire.EntityManager.DeleteEntityImmediate(characterEntity);
-                        _empire.EntityManager.SpawnEntityImmediate(charEntity);
+                        _empire.EntityManager.SpawnEntityImmediate(replacement);
                   }
                 }
 
@@ -2054,10 +2054,10 @@ namespace GnomoriaSaveGameEditor
 
             Game.CreateWorldOptions options = new Game.CreateWorldOptions();
             // The same Normal mode is passed to the constructor and also set on the property.
-            Game.DifficultySetting DS = new Game.DifficultySetting(Game.GameMode.Normal);
+            Game.DifficultySetting difficultySettings = new Game.DifficultySetting(Game.GameMode.Normal);
 
-            DS.Difficulty = Game.GameMode.Normal;
-            options.DifficultySettings = DS;
+            difficultySettings.Difficulty = Game.GameMode.Normal;
+            options.DifficultySettings = difficultySettings;
 
             options.GroundFrequency = 0d;
             options.GroundHeight = 0d;
