@@ -589,7 +589,7 @@ namespace GnomoriaSaveGameEditor
             Game.Map map = _empire.Map;
 
             long cnt = map.MapDepth * map.MapHeight * map.MapWidth;
-            long todo = 0;
+            long done = 0;
             int progress = 0;
 
             // The first pass only reads the map and records candidates. The second pass only
@@ -618,20 +618,20 @@ namespace GnomoriaSaveGameEditor
                                 (float)z));
                         }
 
-                        todo++;
-                        int rest = ((int)((double)((double)(todo) / (double)(cnt)) * 50));  //  50% is the work loop
+                        done++;
+                        int percent = (int)((double)((double)done / cnt) * 50);  //  50% is the work loop
                         // Progress is reported only when the whole percent rises. That gives about
                         // 100 calls in total, not one call per cell.
-                        if (rest > progress)
+                        if (percent > progress)
                         {
-                            progress = rest;
+                            progress = percent;
                             _worker.ReportProgress(progress);
                         }
                     }
                 }
             }
 
-            todo = 0;
+            done = 0;
             for (int z = 0; z < map.MapDepth; z++)
             {
                 for (int y = 0; y < map.MapHeight; y++)
@@ -646,11 +646,11 @@ namespace GnomoriaSaveGameEditor
                             _empire.EntityManager.SpawnEntityImmediate(_grassCells[z, y, x]);
                         }
 
-                        todo++;
-                        int rest = ((int)((double)((double)(todo) / (double)(cnt)) * 50))+50;  //  50% is the work loop
-                        if (rest > progress)
+                        done++;
+                        int percent = (int)((double)((double)done / cnt) * 50) + 50;  //  50% is the work loop
+                        if (percent > progress)
                         {
-                            progress = rest;
+                            progress = percent;
                             _worker.ReportProgress(progress);
                         }
                     }
@@ -689,7 +689,7 @@ namespace GnomoriaSaveGameEditor
             Game.Map map = _empire.Map;
 
             long cnt = map.MapDepth * map.MapHeight * map.MapWidth;
-            long todo = 0;
+            long done = 0;
             int progress = 0;
             for (int z = 0; z < map.MapDepth; z++)
 	        {
@@ -711,11 +711,11 @@ namespace GnomoriaSaveGameEditor
                                 removed++;
                             }
                         }
-                        todo++;
-                        int rest = ((int)((double)((double)(todo) / (double)(cnt)) * 100));
-                        if (rest > progress)
+                        done++;
+                        int percent = (int)((double)((double)done / cnt) * 100);
+                        if (percent > progress)
                         {
-                                progress = rest;
+                                progress = percent;
                                 _worker.ReportProgress(progress);
                         }
                     }
@@ -1048,7 +1048,7 @@ namespace GnomoriaSaveGameEditor
             Game.Map map = _empire.Map;
 
             long cnt = map.MapDepth * map.MapHeight * map.MapWidth;
-            long todo = 0;
+            long done = 0;
             int progress = 0;
 
             for (int z = 0; z < map.MapDepth; z++)
@@ -1059,11 +1059,11 @@ namespace GnomoriaSaveGameEditor
                     {
                         map.Levels[z][y][x].IsVisible = true;
 
-                            todo++;
-                            int rest = ((int)((double)((double)(todo) / (double)(cnt)) * 100));
-                            if (rest > progress)
+                            done++;
+                            int percent = (int)((double)((double)done / cnt) * 100);
+                            if (percent > progress)
                             {
-                                progress = rest;
+                                progress = percent;
                                 _worker.ReportProgress(progress);
                             }
                     }
@@ -1115,7 +1115,7 @@ namespace GnomoriaSaveGameEditor
             Game.Map map = _empire.Map;
 
             long cnt = map.MapDepth * map.MapHeight * map.MapWidth;
-            long todo = 0;
+            long done = 0;
             int progress = 0;
 
             for (int z = 0; z < map.MapDepth; z++)
@@ -1126,11 +1126,11 @@ namespace GnomoriaSaveGameEditor
                     {
                         map.Levels[z][y][x].IsVisible = false;
                         
-                        todo++;
-                        int rest = ((int)((double)((double)(todo) / (double)(cnt)) * 100));
-                        if (rest > progress)
+                        done++;
+                        int percent = (int)((double)((double)done / cnt) * 100);
+                        if (percent > progress)
                         {
-                            progress = rest;
+                            progress = percent;
                             _worker.ReportProgress(progress);
                         }
                     }
@@ -1160,7 +1160,7 @@ namespace GnomoriaSaveGameEditor
             Game.Map map = _empire.Map;
 
             long cnt = map.MapDepth * map.MapHeight * map.MapWidth;
-            long todo = 0;
+            long done = 0;
             int progress = 0;
 
             // This array holds the per-cell verdict. It starts as true for each visible cell, and
@@ -1269,11 +1269,11 @@ namespace GnomoriaSaveGameEditor
                             }
                         }
 
-                        todo++;
-                        int rest = ((int)((double)((double)(todo) / (double)(cnt)) * 100));
-                        if (rest > progress)
+                        done++;
+                        int percent = (int)((double)((double)done / cnt) * 100);
+                        if (percent > progress)
                         {
-                            progress = rest;
+                            progress = percent;
                             _worker.ReportProgress(progress);
                         }
                     }
@@ -1301,7 +1301,7 @@ namespace GnomoriaSaveGameEditor
             Game.Map map = _empire.Map;
 
             long cnt = map.MapDepth * map.MapHeight * map.MapWidth;
-            long todo = 0;
+            long done = 0;
             int progress = 0;
 
             for (int z = 0; z < map.MapDepth; z++)
@@ -1312,11 +1312,11 @@ namespace GnomoriaSaveGameEditor
                     {
                         map.Levels[z][y][x].IsVisible = false;
 
-                        todo++;
-                        int rest = ((int)((double)((double)(todo) / (double)(cnt)) * 100));
-                        if (rest > progress)
+                        done++;
+                        int percent = (int)((double)((double)done / cnt) * 100);
+                        if (percent > progress)
                         {
-                            progress = rest;
+                            progress = percent;
                             _worker.ReportProgress(progress);
                         }
                     }
@@ -1351,7 +1351,7 @@ namespace GnomoriaSaveGameEditor
             Game.Map map = _empire.Map;
 
             long cnt = map.MapDepth * map.MapHeight * map.MapWidth;
-            long todo = 0;
+            long done = 0;
             int progress = 0; 
             for (int z = 0; z < map.MapDepth; z++)
             {
@@ -1366,11 +1366,11 @@ namespace GnomoriaSaveGameEditor
                             map.Levels[z][y][x].IsVisible = true;
                         }
 
-                        todo++;
-                        int rest = ((int)((double)((double)(todo) / (double)(cnt)) * 100));
-                        if (rest > progress)
+                        done++;
+                        int percent = (int)((double)((double)done / cnt) * 100);
+                        if (percent > progress)
                         {
-                            progress = rest;
+                            progress = percent;
                             _worker.ReportProgress(progress);
                         }
                     }
@@ -1404,7 +1404,7 @@ namespace GnomoriaSaveGameEditor
             Game.Map map = _empire.Map;
 
             long cnt = map.MapDepth * map.MapHeight * map.MapWidth;
-            long todo = 0;
+            long done = 0;
             int progress = 0;
 
             // Ore is collected in the first pass and spawned in the second. Ore created in this
@@ -1476,11 +1476,11 @@ namespace GnomoriaSaveGameEditor
                         }
 
                        
-                        todo++;
-                        int rest = ((int)((double)((double)(todo) / (double)(cnt)) * 50));  //  50% is the work loop
-                        if (rest > progress)
+                        done++;
+                        int percent = (int)((double)((double)done / cnt) * 50);  //  50% is the work loop
+                        if (percent > progress)
                         {
-                            progress = rest;
+                            progress = percent;
                             _worker.ReportProgress(progress);
                         }
                     }
@@ -1488,7 +1488,7 @@ namespace GnomoriaSaveGameEditor
             }
 
 
-            todo = 0;
+            done = 0;
             for (int z = 0; z < map.MapDepth; z++)
             {
                 for (int y = 0; y < map.MapHeight; y++)
@@ -1502,11 +1502,11 @@ namespace GnomoriaSaveGameEditor
                             _empire.EntityManager.SpawnEntityImmediate(_orecells[z, y, x]);
                         }
 
-                        todo++;
-                        int rest = ((int)((double)((double)(todo) / (double)(cnt)) * 50))+50;  //  50% is the second work loop
-                        if (rest > progress)
+                        done++;
+                        int percent = (int)((double)((double)done / cnt) * 50) + 50;  //  50% is the second work loop
+                        if (percent > progress)
                         {
-                            progress = rest;
+                            progress = percent;
                             _worker.ReportProgress(progress);
                         }
                     }
@@ -1664,7 +1664,7 @@ namespace GnomoriaSaveGameEditor
             // do the work here..
 
             long cnt = map.MapDepth * map.MapHeight * map.MapWidth;
-            long todo = 0;
+            long done = 0;
             int progress = 0;
             for (int z = 0; z < map.MapDepth; z++)
             {
@@ -1688,11 +1688,11 @@ namespace GnomoriaSaveGameEditor
                                 _empire.EntityManager.SpawnEntity(newmineral);
                         }
 
-                        todo++;
-                        int rest = ((int)((double)((double)(todo) / (double)(cnt)) * 100));
-                        if (rest > progress)
+                        done++;
+                        int percent = (int)((double)((double)done / cnt) * 100);
+                        if (percent > progress)
                         {
-                            progress = rest;
+                            progress = percent;
                             _worker.ReportProgress(progress);
                         }
                     }
@@ -1753,7 +1753,7 @@ namespace GnomoriaSaveGameEditor
                 toMaterialID = 15;
             
             int cnt=0;
-            int todo=0;
+            int done=0;
             int progress=0;
 
             // The private entity table and the two tree fields are found by exact field name
@@ -1764,7 +1764,7 @@ namespace GnomoriaSaveGameEditor
             FieldInfo _MaterialIDInfo = typeof(Game.Tree).GetField("c316d2a7d426f30a469819830855eb50c", BindingFlags.NonPublic | BindingFlags.Instance);
             FieldInfo _isAppleTreeInfo = typeof(Game.Tree).GetField("c4a19a2f291d2fa728bd9d768e5fd8910", BindingFlags.NonPublic | BindingFlags.Instance);
             cnt = _entities.Count;
-            todo = 0;
+            done = 0;
             progress = 0;
             // Only fields of existing entities are changed inside this loop, and nothing is added
             // to or removed from the dictionary. The enumeration over Values therefore stays valid
@@ -1788,11 +1788,11 @@ namespace GnomoriaSaveGameEditor
                 }
                 
                 
-                todo++;
-                int rest = ((int)((double)((double)(todo) / (double)(cnt)) * 100));
-                if (rest > progress)
+                done++;
+                int percent = (int)((double)((double)done / cnt) * 100);
+                if (percent > progress)
                 {
-                    progress = rest;
+                    progress = percent;
                     _worker.ReportProgress(progress);
                 }
             }
@@ -1853,13 +1853,13 @@ namespace GnomoriaSaveGameEditor
                 ToRaceCMB = 3;
 
             int cnt = 0;
-            int todo = 0;
+            int done = 0;
             int progress = 0;
 
             FieldInfo _entitiesInfo = typeof(Game.GameEntityManager).GetField("ceb031ddd44ad942449931ffd587e4056", BindingFlags.Instance | BindingFlags.NonPublic);
             Dictionary<uint, Game.GameEntity> _entities = (Dictionary<uint, Game.GameEntity>)_entitiesInfo.GetValue(_empire.EntityManager);
             cnt = _entities.Count;
-            todo = 0;
+            done = 0;
             progress = 0;
             foreach (Game.GameEntity entity in new List<Game.GameEntity>(_entities.Values))
             {
@@ -1883,11 +1883,11 @@ namespace GnomoriaSaveGameEditor
                   }
                 }
 
-                todo++;
-                int rest = ((int)((double)((double)(todo) / (double)(cnt)) * 100));
-                if (rest > progress)
+                done++;
+                int percent = (int)((double)((double)done / cnt) * 100);
+                if (percent > progress)
                 {
-                    progress = rest;
+                    progress = percent;
                     _worker.ReportProgress(progress);
                 }
             }
@@ -1919,7 +1919,7 @@ namespace GnomoriaSaveGameEditor
             // do the work here..
             Game.Map map = _empire.Map;
             long cnt = map.MapDepth * map.MapHeight * map.MapWidth;
-            long todo = 0;
+            long done = 0;
             int progress = 0;
             
             for (int z = 0; z < map.MapDepth; z++)
@@ -1936,11 +1936,11 @@ namespace GnomoriaSaveGameEditor
 			            
 			            }
 			        
-                        todo++;
-                        int rest = ((int)((double)((double)(todo) / (double)(cnt)) * 100));
-                        if (rest > progress)
+                        done++;
+                        int percent = (int)((double)((double)done / cnt) * 100);
+                        if (percent > progress)
                         {
-                                progress = rest;
+                                progress = percent;
                                 _worker.ReportProgress(progress);
                         }
 			        }
@@ -1989,7 +1989,7 @@ namespace GnomoriaSaveGameEditor
             // do the work here..
             Game.Map map = _empire.Map;
             long cnt = map.MapDepth * map.MapHeight * map.MapWidth;
-            long todo = 0;
+            long done = 0;
             int progress = 0;
             for (int z = 0; z < map.MapDepth; z++)
 	        {
@@ -2016,11 +2016,11 @@ namespace GnomoriaSaveGameEditor
 			                _empire.EntityManager.SpawnEntityImmediate(waterLiquid);
 			            }
 			        
-                        todo++;
-                        int rest = ((int)((double)((double)(todo) / (double)(cnt)) * 100));
-                        if (rest > progress)
+                        done++;
+                        int percent = (int)((double)((double)done / cnt) * 100);
+                        if (percent > progress)
                         {
-                                progress = rest;
+                                progress = percent;
                                 _worker.ReportProgress(progress);
                         }
 			        }
