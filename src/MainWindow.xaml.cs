@@ -434,10 +434,10 @@ namespace GnomoriaSaveGameEditor
             Report(string.Format("Birch Tree: {0}", 5));
             Report(string.Format("Pine Tree: {0}", 3));
             Report("RaceID:");
-            Report(string.Format("Gnome: {0}", 0));
-            Report(string.Format("Alpaca: {0}", 2));
-            Report(string.Format("Emu: {0}", 4));
-            Report(string.Format("Yak: {0}", 3));
+            Report(string.Format("Gnome: {0}", (int)GameLibrary.RaceID.Gnome));
+            Report(string.Format("Alpaca: {0}", (int)GameLibrary.RaceID.Alpaca));
+            Report(string.Format("Emu: {0}", (int)GameLibrary.RaceID.Emu));
+            Report(string.Format("Yak: {0}", (int)GameLibrary.RaceID.Yak));
             Report("Matarial(ID):");
             Report(string.Format("Apple: {0}", 33));
             Report(string.Format("Birch: {0}", 17));
@@ -1826,8 +1826,8 @@ namespace GnomoriaSaveGameEditor
         }
         private void _worker_ConvertAnimals(object sender, DoWorkEventArgs e)
         {
-            int FromRaceCMB = 0;
-            int ToRaceCMB = 0;
+            GameLibrary.RaceID fromRace = 0;
+            GameLibrary.RaceID toRace = 0;
 
             string eArg = (string)e.Argument;
 
@@ -1838,19 +1838,19 @@ namespace GnomoriaSaveGameEditor
             // These are the same race IDs that the Debug button lists: Alpaca 2, Yak 3, Emu 4.
             // Both combo boxes hold only these three names.
             if (textFrom == "Alpaca")
-                FromRaceCMB = 2;
+                fromRace = GameLibrary.RaceID.Alpaca;
             if (textFrom == "Emu")
-                FromRaceCMB = 4;
+                fromRace = GameLibrary.RaceID.Emu;
             if (textFrom == "Yak")
-                FromRaceCMB = 3;
+                fromRace = GameLibrary.RaceID.Yak;
 
 
             if (textTo == "Alpaca")
-                ToRaceCMB = 2;
+                toRace = GameLibrary.RaceID.Alpaca;
             if (textTo == "Emu")
-                ToRaceCMB = 4;
+                toRace = GameLibrary.RaceID.Emu;
             if (textTo == "Yak")
-                ToRaceCMB = 3;
+                toRace = GameLibrary.RaceID.Yak;
 
             int cnt = 0;
             int done = 0;
@@ -1866,11 +1866,11 @@ namespace GnomoriaSaveGameEditor
                 Game.Character characterEntity = entity as Game.Character;
                 if (null != characterEntity)
                 {
-                    if ((int)characterEntity.RaceID == FromRaceCMB)
+                    if (characterEntity.RaceID == fromRace)
                     {
                         // The replacement keeps the old animal's position and faction. Only the
                         // race comes from the "To" choice.
-                        Game.Character replacement = new Game.Character(characterEntity.Position, (GameLibrary.RaceID)ToRaceCMB, characterEntity.FactionID);
+                        Game.Character replacement = new Game.Character(characterEntity.Position, toRace, characterEntity.FactionID);
                         // The animal is released from its pasture before it is deleted, while the
                         // pasture can still find it.
                         if (null != characterEntity.Pasture)

@@ -1,5 +1,5 @@
-// Stand-in for the game's GameLibrary.RaceID. The numbers of Gnome, Alpaca, Yak and Emu are the ones
-// that the editor's Debug button lists and that Convert Animals casts.
+// Stand-in for the game's GameLibrary.RaceID. Gnome, Alpaca, Yak and Emu keep the game's numbers
+// (0, 2, 3 and 4), which the editor's Debug button lists.
 namespace GameLibrary
 {
     public enum RaceID
