@@ -43,8 +43,8 @@ namespace GnomoriaSaveGameEditor
             // The game's non-public Initialize method is called through reflection. It runs before
             // AudioManager and Graphics are read below. If the method is not found, GetMethod
             // returns null and Invoke throws NullReferenceException.
-            MethodInfo _init = typeof(Game.GnomanEmpire).GetMethod("Initialize", BindingFlags.NonPublic | BindingFlags.Instance);
-                        _init.Invoke(Game.GnomanEmpire.Instance, null);
+            MethodInfo initializeMethod = typeof(Game.GnomanEmpire).GetMethod("Initialize", BindingFlags.NonPublic | BindingFlags.Instance);
+            initializeMethod.Invoke(Game.GnomanEmpire.Instance, null);
 
             _worker.WorkerReportsProgress = true;
             _worker.ProgressChanged += new ProgressChangedEventHandler(_worker_ProgressChanged);
@@ -595,7 +595,7 @@ namespace GnomoriaSaveGameEditor
             // The first pass only reads the map and records candidates. The second pass only
             // spawns them. Spawned grass therefore never feeds back into the selection made in the
             // same run.
-            Game.Grass[,,] _grassCells = new Game.Grass[map.MapDepth, map.MapHeight, map.MapWidth];
+            Game.Grass[,,] grassCells = new Game.Grass[map.MapDepth, map.MapHeight, map.MapWidth];
 
             for (int z = 0; z < map.MapDepth; z++)
             {
@@ -612,7 +612,7 @@ namespace GnomoriaSaveGameEditor
                             && !map.Levels[z][y][x].HasEmbeddedFloor() 
                             && map.Levels[z][y][x].Floor == 2)
                         {
-                            _grassCells[z, y, x] = new Game.Grass(new Microsoft.Xna.Framework.Vector3(
+                            grassCells[z, y, x] = new Game.Grass(new Microsoft.Xna.Framework.Vector3(
                                 (float)x, 
                                 (float)y, 
                                 (float)z));
@@ -640,10 +640,10 @@ namespace GnomoriaSaveGameEditor
                     {
                         // Grass is spawned only where the cell was picked in the first pass and
                         // Cell() returns a cell.
-                        if (_grassCells[z , y , x] != null 
-                            && _grassCells[z, y, x].Cell() != null)
+                        if (grassCells[z , y , x] != null 
+                            && grassCells[z, y, x].Cell() != null)
                         {
-                            _empire.EntityManager.SpawnEntityImmediate(_grassCells[z, y, x]);
+                            _empire.EntityManager.SpawnEntityImmediate(grassCells[z, y, x]);
                         }
 
                         done++;
@@ -1409,7 +1409,7 @@ namespace GnomoriaSaveGameEditor
 
             // Ore is collected in the first pass and spawned in the second. Ore created in this
             // run never seeds further ore, so each click grows veins by exactly one cell.
-            Game.Mineral[, ,] _orecells = new Game.Mineral[map.MapDepth, map.MapHeight, map.MapWidth];
+            Game.Mineral[, ,] oreCells = new Game.Mineral[map.MapDepth, map.MapHeight, map.MapWidth];
 
             for (int z = 0; z < map.MapDepth; z++)
             {
@@ -1430,7 +1430,7 @@ namespace GnomoriaSaveGameEditor
                                 // north
                                     if(!map.Levels[z][y-1][x].HasEmbeddedWall() && map.Levels[z][y-1][x].HasNaturalWall())
                                         if(map.Levels[z][y-1][x].Wall >= 4)
-                                            _orecells[z,y-1,x] = new Game.Mineral(new Microsoft.Xna.Framework.Vector3(
+                                            oreCells[z,y-1,x] = new Game.Mineral(new Microsoft.Xna.Framework.Vector3(
                                             (float)x, 
                                             (float)(y-1), 
                                             (float)z), 
@@ -1441,7 +1441,7 @@ namespace GnomoriaSaveGameEditor
                                 // west
                                     if(!map.Levels[z][y][x-1].HasEmbeddedWall() && map.Levels[z][y][x-1].HasNaturalWall())
                                         if(map.Levels[z][y][x-1].Wall >= 4)
-                                        _orecells[z,y,x-1] = new Game.Mineral(new Microsoft.Xna.Framework.Vector3(
+                                        oreCells[z,y,x-1] = new Game.Mineral(new Microsoft.Xna.Framework.Vector3(
                                             (float)(x-1), 
                                             (float)y, 
                                             (float)z), 
@@ -1453,7 +1453,7 @@ namespace GnomoriaSaveGameEditor
                                 // south
                                     if(!map.Levels[z][y+1][x].HasEmbeddedWall() && map.Levels[z][y+1][x].HasNaturalWall())
                                         if(map.Levels[z][y+1][x].Wall >= 4)
-                                            _orecells[z,y+1,x] = new Game.Mineral(new Microsoft.Xna.Framework.Vector3(
+                                            oreCells[z,y+1,x] = new Game.Mineral(new Microsoft.Xna.Framework.Vector3(
                                             (float)x, 
                                             (float)(y+1), 
                                             (float)z), 
@@ -1465,7 +1465,7 @@ namespace GnomoriaSaveGameEditor
                                 // east
                                     if(!map.Levels[z][y][x+1].HasEmbeddedWall() && map.Levels[z][y][x+1].HasNaturalWall())
                                         if(map.Levels[z][y][x+1].Wall >= 4)
-                                            _orecells[z,y,x+1] = new Game.Mineral(new Microsoft.Xna.Framework.Vector3(
+                                            oreCells[z,y,x+1] = new Game.Mineral(new Microsoft.Xna.Framework.Vector3(
                                             (float)(x+1), 
                                             (float)y, 
                                             (float)z), 
@@ -1496,10 +1496,10 @@ namespace GnomoriaSaveGameEditor
                     for (int x = 0; x < map.MapWidth; x++)
                     {
                         // A collected ore is spawned only if its Cell() is not null.
-                        if (_orecells[z , y , x] != null 
-                            && _orecells[z,y,x].Cell() != null)
+                        if (oreCells[z , y , x] != null 
+                            && oreCells[z,y,x].Cell() != null)
                         {
-                            _empire.EntityManager.SpawnEntityImmediate(_orecells[z, y, x]);
+                            _empire.EntityManager.SpawnEntityImmediate(oreCells[z, y, x]);
                         }
 
                         done++;
@@ -1759,31 +1759,31 @@ namespace GnomoriaSaveGameEditor
             // The private entity table and the two tree fields are found by exact field name
             // through reflection. If a name is not found, GetField returns null and the GetValue
             // or SetValue call after it throws NullReferenceException.
-            FieldInfo _entitiesInfo = typeof(Game.GameEntityManager).GetField("ceb031ddd44ad942449931ffd587e4056", BindingFlags.Instance | BindingFlags.NonPublic);
-            Dictionary<uint, Game.GameEntity> _entities= (Dictionary<uint, Game.GameEntity>)_entitiesInfo.GetValue(_empire.EntityManager);
-            FieldInfo _MaterialIDInfo = typeof(Game.Tree).GetField("c316d2a7d426f30a469819830855eb50c", BindingFlags.NonPublic | BindingFlags.Instance);
-            FieldInfo _isAppleTreeInfo = typeof(Game.Tree).GetField("c4a19a2f291d2fa728bd9d768e5fd8910", BindingFlags.NonPublic | BindingFlags.Instance);
-            cnt = _entities.Count;
+            FieldInfo entitiesInfo = typeof(Game.GameEntityManager).GetField("ceb031ddd44ad942449931ffd587e4056", BindingFlags.Instance | BindingFlags.NonPublic);
+            Dictionary<uint, Game.GameEntity> entities= (Dictionary<uint, Game.GameEntity>)entitiesInfo.GetValue(_empire.EntityManager);
+            FieldInfo materialIDInfo = typeof(Game.Tree).GetField("c316d2a7d426f30a469819830855eb50c", BindingFlags.NonPublic | BindingFlags.Instance);
+            FieldInfo isAppleTreeInfo = typeof(Game.Tree).GetField("c4a19a2f291d2fa728bd9d768e5fd8910", BindingFlags.NonPublic | BindingFlags.Instance);
+            cnt = entities.Count;
             done = 0;
             progress = 0;
             // Only fields of existing entities are changed inside this loop, and nothing is added
             // to or removed from the dictionary. The enumeration over Values therefore stays valid
             // for the whole loop.
-            foreach (Game.GameEntity entity in _entities.Values)
+            foreach (Game.GameEntity entity in entities.Values)
 	        {
                 Game.Tree treeEntity = entity as Game.Tree;
                 if (null != treeEntity)
                 {
                     if (treeEntity.Material == fromMaterialID)
                     {
-                        _MaterialIDInfo.SetValue(treeEntity, toMaterialID);
+                        materialIDInfo.SetValue(treeEntity, toMaterialID);
                         // The apple flag is set together with the material so that both always
                         // agree: true only when the target is 33 (Apple), false for Birch and
                         // Pine.
                         if (toMaterialID == 33)
-                            _isAppleTreeInfo.SetValue(treeEntity, true);
+                            isAppleTreeInfo.SetValue(treeEntity, true);
                         else
-                            _isAppleTreeInfo.SetValue(treeEntity, false);
+                            isAppleTreeInfo.SetValue(treeEntity, false);
                     }
                 }
                 
@@ -1856,12 +1856,12 @@ namespace GnomoriaSaveGameEditor
             int done = 0;
             int progress = 0;
 
-            FieldInfo _entitiesInfo = typeof(Game.GameEntityManager).GetField("ceb031ddd44ad942449931ffd587e4056", BindingFlags.Instance | BindingFlags.NonPublic);
-            Dictionary<uint, Game.GameEntity> _entities = (Dictionary<uint, Game.GameEntity>)_entitiesInfo.GetValue(_empire.EntityManager);
-            cnt = _entities.Count;
+            FieldInfo entitiesInfo = typeof(Game.GameEntityManager).GetField("ceb031ddd44ad942449931ffd587e4056", BindingFlags.Instance | BindingFlags.NonPublic);
+            Dictionary<uint, Game.GameEntity> entities = (Dictionary<uint, Game.GameEntity>)entitiesInfo.GetValue(_empire.EntityManager);
+            cnt = entities.Count;
             done = 0;
             progress = 0;
-            foreach (Game.GameEntity entity in new List<Game.GameEntity>(_entities.Values))
+            foreach (Game.GameEntity entity in new List<Game.GameEntity>(entities.Values))
             {
                 Game.Character characterEntity = entity as Game.Character;
                 if (null != characterEntity)
